@@ -137,8 +137,19 @@ public sealed class AppCatalog
         }
     }
 
-    private static void StartShell(string uri) =>
-        Process.Start(new ProcessStartInfo(uri) { UseShellExecute = true });
+    /// <summary>Hands a URL to the desktop's URL handler. Mono's shell execute finds xdg-open on
+    /// PATH but never starts it, so off Windows xdg-open is run directly.</summary>
+    internal static void StartShell(string uri)
+    {
+        if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+        {
+            Process.Start(new ProcessStartInfo(uri) { UseShellExecute = true });
+            return;
+        }
+        var psi = new ProcessStartInfo("xdg-open") { UseShellExecute = false };
+        psi.ArgumentList.Add(uri);
+        Process.Start(psi);
+    }
 
     private List<LaunchItem> LoadUserItems()
     {

@@ -204,7 +204,7 @@ public sealed class StatusForm : Form
         var url = $"http://localhost:{port}/";
         // A failure to launch the browser is swallowed, so a missing default handler does not
         // crash the UI thread.
-        try { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }); } catch { }
+        try { AppCatalog.StartShell(url); } catch { }
     }
 
     private void CreateDial(string key, string title, string unit, Color? fixedColor = null)

@@ -15,7 +15,7 @@ internal sealed class LinuxCpu : Hardware
     private readonly Sensor[] _loads, _clocks;
     private readonly Sensor? _temp;
     private readonly string? _thermal;
-    private long[][]? _last;   // [cpu line][busy, all] from the previous Update
+    private long[][]? _last;   // [cpu line][busy, all] at the last reading of each line
 
     public LinuxCpu() : base(CpuInfo().FirstOrDefault(kv => kv.Key == "model name").Value ?? "CPU", HardwareType.Cpu)
     {
@@ -34,15 +34,16 @@ internal sealed class LinuxCpu : Hardware
     public override void Update()
     {
         var now = Stat();
-        if (_last != null && _last.Length == now.Length)
-            for (int i = 0; i < now.Length; i++)
-            {
-                long all = now[i][1] - _last[i][1];
-                float? load = all > 0 ? 100f * (now[i][0] - _last[i][0]) / all : null;
-                if (i == 0) _total.Value = load;
-                else if (i - 1 < _loads.Length) _loads[i - 1].Value = load;
-            }
-        _last = now;
+        if (_last == null || _last.Length != now.Length) _last = now;
+        for (int i = 0; i < now.Length; i++)
+        {
+            long all = now[i][1] - _last[i][1];
+            if (all <= 0) continue;   // no time has passed on this line yet: keep its baseline
+            float load = 100f * (now[i][0] - _last[i][0]) / all;
+            if (i == 0) _total.Value = load;
+            else if (i - 1 < _loads.Length) _loads[i - 1].Value = load;
+            _last[i] = now[i];
+        }
 
         var mhz = CpuInfo().Where(kv => kv.Key == "cpu MHz").Select(kv => Parse(kv.Value)).ToList();
         for (int i = 0; i < _clocks.Length && i < mhz.Count; i++) _clocks[i].Value = mhz[i];
