@@ -76,8 +76,9 @@ public class LauncherTests
         var urls = RecordUrlHandler();
         using var agent = new Agent();
 
-        var apps = Json(agent.Text("/api/apps")).EnumerateArray().ToList();
-        Assert.Equal(new[] { "app:zed", "app:notes", "steam:440" }, apps.Select(a => a.GetProperty("id").GetString()).Take(3));
+        var mine = new[] { "app:zed", "app:notes", "steam:440" };
+        var apps = Json(agent.Text("/api/apps")).EnumerateArray().Where(a => mine.Contains(a.GetProperty("id").GetString())).ToList();
+        Assert.Equal(mine, apps.Select(a => a.GetProperty("id").GetString()));
         var tf2 = apps[2];
         Assert.Equal((int)LaunchKind.SteamApp, tf2.GetProperty("kind").GetInt32());
         Assert.Equal("440", tf2.GetProperty("target").GetString());

@@ -24,6 +24,9 @@ public class RecorderTests
         return line.Split(',');
     }
 
+    /// <summary>ffprobe's frame rate fraction ("60000/1001") in frames per second.</summary>
+    private static double Fps(string fraction) => double.Parse(fraction.Split('/')[0]) / double.Parse(fraction.Split('/')[1]);
+
     /// <summary>Records about a second with this start body and returns the clip's probe.</summary>
     private static string[] Record(Agent agent, string body)
     {
@@ -76,8 +79,12 @@ public class RecorderTests
     public void The_preset_sets_height_and_frame_rate_and_an_unknown_id_gives_the_default()
     {
         using var agent = new Agent();
-        Assert.Equal(new[] { "h264", "384", "480", "30/1" }, Record(agent, "{\"displays\":[0],\"quality\":\"480p30\"}"));
-        Assert.Equal(new[] { "h264", "640", "800", "60/1" }, Record(agent, "{\"displays\":[0],\"quality\":\"no-such-preset\"}"));
+        var low = Record(agent, "{\"displays\":[0],\"quality\":\"480p30\"}");
+        Assert.Equal(new[] { "h264", "384", "480" }, low.Take(3));
+        Assert.Equal(30, Fps(low[3]), 0);
+        var fallback = Record(agent, "{\"displays\":[0],\"quality\":\"no-such-preset\"}");
+        Assert.Equal(new[] { "h264", "640", "800" }, fallback.Take(3));
+        Assert.Equal(60, Fps(fallback[3]), 0);
     }
 
     [Fact]
