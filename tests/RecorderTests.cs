@@ -24,7 +24,8 @@ public class RecorderTests
         return line.Split(',');
     }
 
-    /// <summary>ffprobe's frame rate fraction ("60000/1001") in frames per second.</summary>
+    /// <summary>ffprobe's frame rate fraction ("60000/1001") in frames per second. x11grab stamps frames
+    /// by the wall clock, so the rate ffprobe guesses is near the preset's, not equal to it.</summary>
     private static double Fps(string fraction) => double.Parse(fraction.Split('/')[0]) / double.Parse(fraction.Split('/')[1]);
 
     /// <summary>Records about a second with this start body and returns the clip's probe.</summary>
@@ -81,10 +82,10 @@ public class RecorderTests
         using var agent = new Agent();
         var low = Record(agent, "{\"displays\":[0],\"quality\":\"480p30\"}");
         Assert.Equal(new[] { "h264", "384", "480" }, low.Take(3));
-        Assert.Equal(30, Fps(low[3]), 0);
+        Assert.InRange(Fps(low[3]), 25, 35);
         var fallback = Record(agent, "{\"displays\":[0],\"quality\":\"no-such-preset\"}");
         Assert.Equal(new[] { "h264", "640", "800" }, fallback.Take(3));
-        Assert.Equal(60, Fps(fallback[3]), 0);
+        Assert.InRange(Fps(fallback[3]), 55, 65);
     }
 
     [Fact]
