@@ -13,20 +13,16 @@ public class RecorderTests
 {
     private static JsonElement Json(HttpResponseMessage res) => JsonDocument.Parse(res.Content.ReadAsStringAsync().Result).RootElement;
 
-    /// <summary>ffprobe's codec, width, height and frame rate of the clip's video stream.</summary>
+    /// <summary>ffprobe's codec, width and height of the clip's video stream.</summary>
     private static string[] Probe(string file)
     {
-        var psi = new ProcessStartInfo("ffprobe", $"-v error -select_streams v:0 -show_entries stream=codec_name,width,height,r_frame_rate -of csv=p=0 \"{file}\"")
+        var psi = new ProcessStartInfo("ffprobe", $"-v error -select_streams v:0 -show_entries stream=codec_name,width,height -of csv=p=0 \"{file}\"")
         { UseShellExecute = false, RedirectStandardOutput = true };
         using var p = Process.Start(psi)!;
         var line = p.StandardOutput.ReadToEnd().Trim();
         p.WaitForExit();
         return line.Split(',');
     }
-
-    /// <summary>ffprobe's frame rate fraction ("60000/1001") in frames per second. x11grab stamps frames
-    /// by the wall clock, so the rate ffprobe guesses is near the preset's, not equal to it.</summary>
-    private static double Fps(string fraction) => double.Parse(fraction.Split('/')[0]) / double.Parse(fraction.Split('/')[1]);
 
     /// <summary>Records about a second with this start body and returns the clip's probe.</summary>
     private static string[] Record(Agent agent, string body)
@@ -79,13 +75,23 @@ public class RecorderTests
     [Fact]
     public void The_preset_sets_height_and_frame_rate_and_an_unknown_id_gives_the_default()
     {
+        // A wrapper first on PATH logs the arguments the recorder hands to ffmpeg: the frame rate
+        // the clip ends up with is whatever x11grab's wall-clock stamps make of it.
+        var dir = TestEnv.Dir("ffmpeg");
+        var log = Path.Combine(dir, "args.txt");
+        File.WriteAllText(Path.Combine(dir, "ffmpeg"), $"#!/bin/sh\necho \"$*\" >> '{log}'\nexec '{Path.Combine(TestEnv.StubBin, "ffmpeg")}' \"$@\"\n");
+        Process.Start("chmod", $"+x \"{Path.Combine(dir, "ffmpeg")}\"")!.WaitForExit();
+        Environment.SetEnvironmentVariable("PATH", dir + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+        string LastCapture() => File.ReadAllLines(log).Last(l => l.Contains("gdigrab"));
         using var agent = new Agent();
-        var low = Record(agent, "{\"displays\":[0],\"quality\":\"480p30\"}");
-        Assert.Equal(new[] { "h264", "384", "480" }, low.Take(3));
-        Assert.InRange(Fps(low[3]), 25, 35);
-        var fallback = Record(agent, "{\"displays\":[0],\"quality\":\"no-such-preset\"}");
-        Assert.Equal(new[] { "h264", "640", "800" }, fallback.Take(3));
-        Assert.InRange(Fps(fallback[3]), 55, 65);
+
+        Assert.Equal(new[] { "h264", "384", "480" }, Record(agent, "{\"displays\":[0],\"quality\":\"480p30\"}").Take(3));
+        Assert.Contains("-framerate 30 ", LastCapture());
+        Assert.Contains("-vf scale=-2:480 ", LastCapture());
+
+        Assert.Equal(new[] { "h264", "640", "800" }, Record(agent, "{\"displays\":[0],\"quality\":\"no-such-preset\"}").Take(3));
+        Assert.Contains("-framerate 60 ", LastCapture());
+        Assert.DoesNotContain("scale=", LastCapture());
     }
 
     [Fact]
