@@ -87,7 +87,7 @@ public sealed class HardwareMonitor : IHostedService, IDisposable
                         result.Add(BuildNode(hw));
             }
         }
-        catch { }
+        catch (Exception ex) { _log.LogWarning(ex, "Sensor tree failed"); }
         return result;
     }
 
@@ -126,7 +126,7 @@ public sealed class HardwareMonitor : IHostedService, IDisposable
         SensorType.Energy => "mWh",
         SensorType.Data => "GB",
         SensorType.SmallData => "MB",
-        SensorType.Throughput => "MB/s",
+        SensorType.Throughput => "B/s",
         SensorType.Frequency => "Hz",
         SensorType.Flow => "L/h",
         _ => ""
@@ -282,7 +282,7 @@ public sealed class HardwareMonitor : IHostedService, IDisposable
     {
         cpu.Name = hw.Name;
         var clocks = new List<float>();
-        var cores = new SortedDictionary<int, double>();
+        var cores = new SortedDictionary<(int Core, int Thread), double>();
         foreach (var s in hw.Sensors)
         {
             if (s.Value == null) continue;
@@ -294,12 +294,13 @@ public sealed class HardwareMonitor : IHostedService, IDisposable
                         cpu.LoadPercent = Math.Round(v, 1);
                     else if (s.Name.StartsWith("CPU Core #"))
                     {
-                        // key the load by the digits in the sensor name
-                        var digits = new string(s.Name.Where(char.IsDigit).ToArray());
-                        // All digits in the name are joined, so "CPU Core #12" keys as 12. The
-                        // sorted dictionary then orders CoreLoads numerically, with 2 before 10. A
-                        // repeated index keeps the last value.
-                        if (int.TryParse(digits, out int idx)) cores[idx] = Math.Round(v, 0);
+                        // key the load by the numbers in the sensor name: "CPU Core #12" keys as
+                        // (12, 0) and "CPU Core #1 Thread #2" as (1, 2). The sorted dictionary then
+                        // orders CoreLoads numerically, with 2 before 10. A repeated key keeps the
+                        // last value.
+                        var nums = System.Text.RegularExpressions.Regex.Matches(s.Name, @"\d+");
+                        if (nums.Count > 0)
+                            cores[(int.Parse(nums[0].Value), nums.Count > 1 ? int.Parse(nums[1].Value) : 0)] = Math.Round(v, 0);
                     }
                     break;
                 case SensorType.Temperature:

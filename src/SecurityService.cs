@@ -14,6 +14,8 @@ public sealed class SecurityService
     private Store _store = new();
     private string? _pin;
     private DateTime _pinExpiresUtc;
+    private int _pinFailures;
+    private const int MaxPinFailures = 5;
 
     public event Action<string>? PinGenerated;
 
@@ -36,6 +38,7 @@ public sealed class SecurityService
             // zeros, so 42 becomes "000042".
             _pin = RandomNumberGenerator.GetInt32(0, 1_000_000).ToString("D6");
             _pinExpiresUtc = DateTime.UtcNow.AddMinutes(3);
+            _pinFailures = 0;
         }
         PinGenerated?.Invoke(_pin!);
         return _pin!;
@@ -49,7 +52,13 @@ public sealed class SecurityService
             // Expiry is checked before the PIN is compared, so a late correct PIN is rejected just
             // like a wrong one.
             if (_pin == null || DateTime.UtcNow > _pinExpiresUtc) return null;
-            if (!string.Equals(pin?.Trim(), _pin, StringComparison.Ordinal)) return null;
+            // Five wrong guesses void the PIN, so it cannot be found by trying them all; a new PIN
+            // must be generated.
+            if (!string.Equals(pin?.Trim(), _pin, StringComparison.Ordinal))
+            {
+                if (++_pinFailures >= MaxPinFailures) _pin = null;
+                return null;
+            }
             // 32 random bytes give 44 Base64 characters; dropping the single '=' pad leaves a
             // 43-character URL-safe token.
             var token = Convert.ToBase64String(RandomNumberGenerator.GetBytes(32)).Replace('+', '-').Replace('/', '_').TrimEnd('=');

@@ -60,6 +60,9 @@ public class WebServerTests
         var wrong = pin == "000000" ? "000001" : "000000";
         Assert.Equal(HttpStatusCode.Unauthorized, agent.Post("/api/pair", $"{{\"pin\":\"{wrong}\"}}").StatusCode);
         Assert.Equal(HttpStatusCode.BadRequest, agent.Post("/api/pair", "{not json").StatusCode);
+        // Five wrong guesses void the PIN: the right one is refused after them.
+        for (int i = 0; i < 4; i++) agent.Post("/api/pair", $"{{\"pin\":\"{wrong}\"}}");
+        Assert.Equal(HttpStatusCode.Unauthorized, agent.Post("/api/pair", $"{{\"pin\":\"{pin}\"}}").StatusCode);
         Assert.Equal(0, agent.Get<SecurityService>().DeviceCount);
     }
 

@@ -3,6 +3,7 @@ using System.Reflection;
 using System.Text.Json;
 using System.Windows.Forms;
 using CyneVex.Shared;
+using LibreHardwareMonitor.Hardware;
 using Xunit;
 
 namespace CyneVex.Agent.Tests;
@@ -92,6 +93,38 @@ public class WindowTests
         try { Wait.Until(() => hw.Latest.Cpu.LoadPercent > 60, seconds: 8); }
         finally { stop.Cancel(); Task.WaitAll(spinners); }
         Assert.InRange(hw.Latest.Cpu.LoadPercent, 0, 100);
+    }
+
+    private sealed class Load : ISensor
+    {
+        public Load(string name, float value) { Name = name; Value = value; }
+        public string Name { get; }
+        public SensorType SensorType => SensorType.Load;
+        public int Index => 0;
+        public float? Value { get; }
+    }
+
+    /// <summary>A CPU with only the given load sensors.</summary>
+    private sealed class Cpu : IHardware
+    {
+        public Cpu(params ISensor[] sensors) => Sensors = sensors;
+        public string Name => "CPU";
+        public HardwareType HardwareType => HardwareType.Cpu;
+        public ISensor[] Sensors { get; }
+        public IHardware[] SubHardware => Array.Empty<IHardware>();
+        public void Update() { }
+        public void Accept(IVisitor visitor) { }
+    }
+
+    [Fact]
+    public void Core_loads_are_ordered_by_core_then_thread()
+    {
+        // A hybrid CPU: cores with two threads beside single-thread cores.
+        var hw = new Cpu(new Load("CPU Core #12", 9), new Load("CPU Core #1 Thread #2", 2),
+            new Load("CPU Core #1 Thread #1", 1), new Load("CPU Core #2", 3));
+        var cpu = new CpuInfo();
+        typeof(HardwareMonitor).GetMethod("ReadCpu", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, new object[] { hw, cpu });
+        Assert.Equal(new double[] { 1, 2, 3, 9 }, cpu.CoreLoads);
     }
 
     [Fact]
