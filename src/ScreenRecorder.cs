@@ -30,10 +30,10 @@ public sealed class ScreenRecorder : IDisposable
     private string? _currentPath;
     private int? _ddaOutputIdx;                     // desktop-duplication output index (per capture plan)
     /// <summary>
-    /// For example, (1920, 0, 2560, 1440) crops the second monitor when the desktop origin is the
-    /// first monitor's corner.
+    /// For example, (1920, 0, 2560, 1440) crops the monitor right of the primary one, and
+    /// (-1920, 0, 1920, 1080) the one left of it.
     /// </summary>
-    private (int X, int Y, int W, int H)? _region;  // crop relative to the virtual desktop origin; null = full desktop
+    private (int X, int Y, int W, int H)? _region;  // crop relative to the primary monitor's top-left corner; null = full desktop
     private readonly List<string> _planDevices = new(); // GDI device names being recorded (for cap fps)
     private int _captureFps = 60;                   // effective capture fps (<= monitor refresh)
     private RecordQuality _quality = RecordQualities.ById(null);
@@ -112,6 +112,8 @@ public sealed class ScreenRecorder : IDisposable
         {
             if (_ffmpeg is { HasExited: false })
                 return GetStatus(); // already recording
+            // An ffmpeg that exited on its own still holds its process, captures and pipe.
+            if (_ffmpeg is not null) { CleanupAudio(); _ffmpeg.Dispose(); _ffmpeg = null; }
 
             _lastError = null;
             _ffLog = null;
@@ -233,6 +235,7 @@ public sealed class ScreenRecorder : IDisposable
         {
             CleanupAudio();
             lock (_lock) _ffmpeg = null;
+            p.Dispose();
         }
 
         if (path is null || !File.Exists(path)) return null;
@@ -261,11 +264,6 @@ public sealed class ScreenRecorder : IDisposable
         var all = ListDisplays();
         if (all.Count == 0) return;
 
-        // The virtual desktop origin can be negative. For example, a monitor at X=-1920 gives
-        // vMinX=-1920, so a display at X=0 gets an offset of 1920.
-        int vMinX = all.Min(d => d.X);
-        int vMinY = all.Min(d => d.Y);
-
         // De-dupe and keep valid selections, in the order given.
         var sel = displayIndexes.Distinct()
             .Select(i => all.FirstOrDefault(d => d.Index == i))
@@ -282,18 +280,18 @@ public sealed class ScreenRecorder : IDisposable
             // Prefer the DXGI mapping, because DDA output order can differ from Screen.AllScreens
             // order. The display index is only the fallback.
             _ddaOutputIdx = (dev is null ? null : DdaOutputIndexForDevice(dev)) ?? d.Index;   // DDA output for this monitor
-            _region = (d.X - vMinX, d.Y - vMinY, d.Width, d.Height);
+            _region = (d.X, d.Y, d.Width, d.Height);
             if (dev != null) _planDevices.Add(dev);
             return;
         }
 
         // Multi-display: compose the bounding rect of the selected monitors,
-        // grabbed from the desktop via region crop (translates virtual offsets).
+        // grabbed from the desktop via region crop (at the monitors' own coordinates).
         int sMinX = sel.Min(d => d.X), sMinY = sel.Min(d => d.Y);
         int maxR = sel.Max(d => d.X + d.Width), maxB = sel.Max(d => d.Y + d.Height);
         // Bounding rectangle of all selected monitors, including any gap between them. For
         // example, monitors at (0,0,1920,1080) and (1920,0,2560,1440) give 4480×1440.
-        _region = (sMinX - vMinX, sMinY - vMinY, maxR - sMinX, maxB - sMinY);
+        _region = (sMinX, sMinY, maxR - sMinX, maxB - sMinY);
         _forceGdi = true; // multi-display uses gdigrab across the bounding rect
 
         var screens2 = Screen.AllScreens;
@@ -333,10 +331,10 @@ public sealed class ScreenRecorder : IDisposable
         else
         {
             // gdigrab is the compatibility path for multi-display and when DDA
-            // is unavailable; a selection is a region crop at a virtual-desktop offset.
+            // is unavailable; a selection is a region crop at a screen-coordinate offset.
             args.AddRange(new[] { "-thread_queue_size", "512", "-f", "gdigrab", "-framerate", _captureFps.ToString() });
-            // The offsets are relative to the virtual desktop's top-left corner, which is how
-            // PlanCapture computes the region.
+            // gdigrab takes the offsets relative to the primary monitor's top-left corner (negative
+            // left of or above it), which is how PlanCapture computes the region.
             if (_region is { } r && r.W > 0 && r.H > 0)
                 args.AddRange(new[] { "-offset_x", r.X.ToString(), "-offset_y", r.Y.ToString(),
                                       "-video_size", $"{r.W}x{r.H}" });
@@ -613,7 +611,7 @@ public sealed class ScreenRecorder : IDisposable
             _loopback.StartRecording();
             any = true;
         }
-        catch { _loopback = null; }
+        catch { try { _loopback?.Dispose(); } catch { } _loopback = null; }
 
         try
         {
@@ -622,7 +620,7 @@ public sealed class ScreenRecorder : IDisposable
             _mic.StartRecording();
             any = true;
         }
-        catch { _mic = null; }
+        catch { try { _mic?.Dispose(); } catch { } _mic = null; }
 
         // Audio counts as available if either loopback or microphone started. With neither,
         // recording continues video-only.
@@ -746,7 +744,8 @@ public sealed class ScreenRecorder : IDisposable
 
     public void Dispose()
     {
-        // Finalizes any running clip so disposal doesn't leave an unfinished file.
-        try { if (IsRecording) Stop(); } catch { }
+        // Finalizes any running clip so disposal doesn't leave an unfinished file, and releases
+        // one whose ffmpeg already exited.
+        try { Stop(); } catch { }
     }
 }

@@ -395,11 +395,18 @@ public sealed class StatusForm : Form
 
     // ----- rounded window (GDI region) -----
     [DllImport("gdi32.dll")] private static extern nint CreateRoundRectRgn(int l, int t, int r, int b, int w, int h);
+    [DllImport("gdi32.dll")] private static extern bool DeleteObject(nint obj);
     private void ApplyRoundedRegion()
     {
         // Region coords in pixels (HRGN units) — not DIP-scaled — so it rounds correctly on
         // any display scale. Background is painted with the same corner values in OnPaintBackground.
-        Region = Region.FromHrgn(CreateRoundRectRgn(0, 0, Width, Height, 22, 22));
+        // FromHrgn copies the region, so the handle is deleted once the copy is made; the
+        // region it replaces is released too.
+        var hrgn = CreateRoundRectRgn(0, 0, Width, Height, 22, 22);
+        var old = Region;
+        Region = Region.FromHrgn(hrgn);
+        DeleteObject(hrgn);
+        old?.Dispose();
     }
 
     // ----- custom HUD painting -----

@@ -2,8 +2,8 @@
  * Stand-in for the Windows gdi32/user32 entry points that CyneVex Agent calls, for running it
  * under Mono on Linux (mapped by the <dllmap> entries in App.config beside this file).
  * CreateRoundRectRgn gives a libgdiplus region (a plain rectangle: corners are not rounded),
- * which Mono's Region.FromHrgn takes. There is no window manager to hand a drag to and no
- * foreground window to report, so the user32 calls do nothing and report none.
+ * which Mono's Region.FromHrgn copies and DeleteObject frees. There is no window manager to hand
+ * a drag to and no foreground window to report, so the user32 calls do nothing and report none.
  */
 #include <stdint.h>
 
@@ -17,6 +17,11 @@ void *CreateRoundRectRgn(int left, int top, int right, int bottom, int width, in
     (void)width; (void)height;
     return GdipCreateRegionRect(&rect, &region) == 0 ? region : 0;
 }
+
+extern int GdipDeleteRegion(void *region);
+
+/* The only GDI objects handed here are CreateRoundRectRgn's regions. */
+int DeleteObject(void *object) { return object && GdipDeleteRegion(object) == 0; }
 
 int ReleaseCapture(void) { return 1; }
 
