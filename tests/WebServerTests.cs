@@ -93,7 +93,8 @@ public class WebServerTests
     public void Sensors_list_the_cpu_and_memory_with_values()
     {
         using var agent = new Agent();
-        Wait.Until(() => agent.Get<HardwareMonitor>().Latest.Memory.TotalGb > 0);
+        // The stand-in's CPU load needs two readings of /proc/stat some jiffies apart.
+        Wait.Until(() => agent.Get<HardwareMonitor>().GetSensors().SelectMany(n => n.Sensors).Any(s => s.Name == "CPU Total" && s.Value != null));
         var nodes = Json(agent.Text("/api/sensors")).EnumerateArray().ToList();
         var cpu = nodes.Single(n => n.GetProperty("type").GetString() == "Cpu");
         Assert.Contains(cpu.GetProperty("sensors").EnumerateArray(), s => s.GetProperty("name").GetString() == "CPU Total"
