@@ -113,7 +113,7 @@ public sealed class ScreenRecorder : IDisposable
             if (_ffmpeg is { HasExited: false })
                 return GetStatus(); // already recording
             // An ffmpeg that exited on its own still holds its process, captures and pipe.
-            if (_ffmpeg is not null) { CleanupAudio(); _ffmpeg.Dispose(); _ffmpeg = null; }
+            if (_ffmpeg is not null) Stop();
 
             _lastError = null;
             _ffLog = null;
