@@ -31,9 +31,9 @@ public sealed class StatusForm : Form
     private readonly HardwareMonitor _hw;
     private readonly SecurityService _sec;
     private readonly Dictionary<string, DialCard> _dials = new();
-    private readonly Label _addr = Mk(15, FontStyle.Bold, Cyan);
-    private readonly Label _machine = Mk(9, FontStyle.Regular, Muted);
-    private readonly Label _paired = Mk(9, FontStyle.Bold, Green);
+    private readonly Label _addr = MakeLabel(15, FontStyle.Bold, Cyan);
+    private readonly Label _machine = MakeLabel(9, FontStyle.Regular, Muted);
+    private readonly Label _paired = MakeLabel(9, FontStyle.Bold, Green);
     private readonly System.Windows.Forms.Timer _timer = new() { Interval = 1000 };
     private readonly System.Windows.Forms.Timer _anim = new() { Interval = 33 }; // ~30 fps
     private double _glow, _phase;  // emblem pulse phase
@@ -60,12 +60,12 @@ public sealed class StatusForm : Form
 
         BuildUi(onQuit);
 
-        _timer.Tick += (_, _) => Refresh2();
+        _timer.Tick += (_, _) => RefreshReadings();
         // Each tick advances the phase by 0.05, so the emblem pulse repeats about every 126 ticks,
         // roughly 4 seconds at 33 ms. The glow value is mapped into 0..1.
         _anim.Tick += (_, _) => { _phase += 0.05; _glow = (Math.Sin(_phase) * 0.5 + 0.5); _scan += 1; Invalidate();
                                   foreach (var d in _dials.Values) d.Gauge.Step(); };
-        Refresh2();
+        RefreshReadings();
         Resize += (_, _) => ApplyRoundedRegion(); // rounded window (rebuild region on size change)
         ApplyRoundedRegion();
         VisibleChanged += (_, _) =>
@@ -77,7 +77,7 @@ public sealed class StatusForm : Form
             {
                 _timer.Start();
                 _anim.Start();
-                Refresh2();
+                RefreshReadings();
                 BringToForeground();
             }
             else
@@ -144,7 +144,7 @@ public sealed class StatusForm : Form
         Controls.Add(panel);
         // Section tick above the CONNECT label.
         panel.Controls.Add(new TickControl { Bounds = new Rectangle(14, 14, 3, 13), BackColor = Surface });
-        var addrLabel = Mk(8, FontStyle.Bold, Muted);
+        var addrLabel = MakeLabel(8, FontStyle.Bold, Muted);
         addrLabel.Text = "CONNECT FROM PHONE";
         addrLabel.Bounds = new Rectangle(24, 12, 300, 16);
         panel.Controls.Add(addrLabel);
@@ -212,16 +212,16 @@ public sealed class StatusForm : Form
         var card = new CardPanel { BackColor = Surface };
         // Section tick in the card's top-left corner.
         card.Controls.Add(new TickControl { Bounds = new Rectangle(12, 12, 3, 13), BackColor = Surface });
-        var t = Mk(8, FontStyle.Bold, TextC);
+        var t = MakeLabel(8, FontStyle.Bold, TextC);
         t.Text = title;
         card.Controls.Add(t);
         var handle = new HandleControl { BackColor = Surface };
         card.Controls.Add(handle);
-        var gage = new GaugeControl(Surface) { Unit = unit };
-        if (fixedColor is Color fc) gage.FixedColor = fc;
-        card.Controls.Add(gage);
+        var gauge = new GaugeControl(Surface) { Unit = unit };
+        if (fixedColor is Color fc) gauge.FixedColor = fc;
+        card.Controls.Add(gauge);
         Controls.Add(card);
-        _dials[key] = new DialCard { Key = key, Panel = card, Gauge = gage, Title = t, Handle = handle };
+        _dials[key] = new DialCard { Key = key, Panel = card, Gauge = gauge, Title = t, Handle = handle };
 
         handle.MouseDown += (_, e) =>
         {
@@ -338,7 +338,7 @@ public sealed class StatusForm : Form
         catch { }
     }
 
-    private void Refresh2()
+    private void RefreshReadings()
     {
         var m = _hw.Latest;
         _addr.Text = _address;
@@ -501,39 +501,39 @@ public sealed class StatusForm : Form
         Gfx.Hq(g);
         // The emblem is drawn in a 456-unit design space. For the 56px emblem the scale is 56/456,
         // about 0.123 px per unit.
-        float uni = System.Math.Min(bounds.Width, bounds.Height) / 456f;
+        float scale = System.Math.Min(bounds.Width, bounds.Height) / 456f;
 
         float cx = bounds.X, cy = bounds.Y;
         float mx = cx + bounds.Width / 2f, my = cy + bounds.Height / 2f;
-        float r = 150f * uni;
+        float r = 150f * scale;
         var circle = new RectangleF(mx - r, my - r, 2 * r, 2 * r);
 
         // Ring track (dim, pulsing 270° arc) — gives the gauge its shape.
         int trackA = (int)(35 + glow * 150);
-        using (var track = new Pen(Color.FromArgb(trackA, 255, 30, 60), 58f * uni) { StartCap = LineCap.Round, EndCap = LineCap.Round })
+        using (var track = new Pen(Color.FromArgb(trackA, 255, 30, 60), 58f * scale) { StartCap = LineCap.Round, EndCap = LineCap.Round })
             g.DrawArc(track, circle, 135, 270);
         // Bright gradient arc over the track.
         using (var ringBrush = new LinearGradientBrush(new PointF(mx - r, my - r), new PointF(mx + r, my + r),
                 Color.FromArgb(255, 30, 60), Color.FromArgb(255, 0, 102)))
-        using (var ring = new Pen(ringBrush, 34f * uni) { StartCap = LineCap.Round, EndCap = LineCap.Round })
+        using (var ring = new Pen(ringBrush, 34f * scale) { StartCap = LineCap.Round, EndCap = LineCap.Round })
             g.DrawArc(ring, circle, 135, 270);
 
         // Power pulse polyline (design coordinates, scaled into the logo).
-        float[] plc =
+        float[] pulse =
         {
             146, 230, 190, 230, 212, 170, 240, 300, 264, 200, 288, 230, 332, 230,
         };
-        var pts = new PointF[plc.Length / 2];
-        for (int i = 0; i < pts.Length; i++) pts[i] = new PointF(cx + plc[i * 2] * uni, cy + plc[i * 2 + 1] * uni);
-        using (var line = new Pen(Color.FromArgb(255, 0, 229, 255), 17f * uni)
+        var pts = new PointF[pulse.Length / 2];
+        for (int i = 0; i < pts.Length; i++) pts[i] = new PointF(cx + pulse[i * 2] * scale, cy + pulse[i * 2 + 1] * scale);
+        using (var line = new Pen(Color.FromArgb(255, 0, 229, 255), 17f * scale)
         { StartCap = LineCap.Round, EndCap = LineCap.Round, LineJoin = LineJoin.Round }) g.DrawLines(line, pts);
 
         // Accent spark dot (r=21 at (334,334) with a white core r=9).
-        using (var s = new SolidBrush(Color.FromArgb(255, 0, 102))) g.FillEllipse(s, cx + 334 * uni - 21 * uni, cy + 334 * uni - 21 * uni, 42 * uni, 42 * uni);
-        using (var w = new SolidBrush(Color.White)) g.FillEllipse(w, cx + 334 * uni - 9 * uni, cy + 334 * uni - 9 * uni, 18 * uni, 18 * uni);
+        using (var s = new SolidBrush(Color.FromArgb(255, 0, 102))) g.FillEllipse(s, cx + 334 * scale - 21 * scale, cy + 334 * scale - 21 * scale, 42 * scale, 42 * scale);
+        using (var w = new SolidBrush(Color.White)) g.FillEllipse(w, cx + 334 * scale - 9 * scale, cy + 334 * scale - 9 * scale, 18 * scale, 18 * scale);
     }
 
-    private static Label Mk(float size, FontStyle style, Color color) => new SmoothLabel
+    private static Label MakeLabel(float size, FontStyle style, Color color) => new SmoothLabel
     {
         Font = style.HasFlag(FontStyle.Bold) ? Fonts.Get(size) : Fonts.Medium(size),
         ForeColor = color,
