@@ -514,7 +514,7 @@ public sealed class StatusForm : Form
             g.DrawArc(track, circle, 135, 270);
         // Bright gradient arc over the track.
         using (var ringBrush = new LinearGradientBrush(new PointF(mx - r, my - r), new PointF(mx + r, my + r),
-                Color.FromArgb(255, 30, 60), Color.FromArgb(255, 0, 102)))
+                Accent, Color.FromArgb(255, 0, 102)))
         using (var ring = new Pen(ringBrush, 34f * scale) { StartCap = LineCap.Round, EndCap = LineCap.Round })
             g.DrawArc(ring, circle, 135, 270);
 
@@ -525,7 +525,7 @@ public sealed class StatusForm : Form
         };
         var pts = new PointF[pulse.Length / 2];
         for (int i = 0; i < pts.Length; i++) pts[i] = new PointF(cx + pulse[i * 2] * scale, cy + pulse[i * 2 + 1] * scale);
-        using (var line = new Pen(Color.FromArgb(255, 0, 229, 255), 17f * scale)
+        using (var line = new Pen(Cyan, 17f * scale)
         { StartCap = LineCap.Round, EndCap = LineCap.Round, LineJoin = LineJoin.Round }) g.DrawLines(line, pts);
 
         // Accent spark dot (r=21 at (334,334) with a white core r=9).
@@ -593,7 +593,7 @@ public sealed class StatusForm : Form
             double p = Math.Clamp(_shown / 100.0, 0, 1);
             // Below 60% the arc is green, from 60% to under 85% it is amber, and above that it is
             // red. A FixedColor, as used by the FPS dial, overrides this scale.
-            var color = FixedColor ?? (p < 0.6 ? Color.FromArgb(56, 224, 123) : p < 0.85 ? Color.FromArgb(255, 176, 32) : Color.FromArgb(255, 59, 59));
+            var color = FixedColor ?? (p < 0.6 ? Green : p < 0.85 ? Color.FromArgb(255, 176, 32) : Color.FromArgb(255, 59, 59));
             // Below this the arc is skipped, so a zero reading does not draw a round-capped dot at
             // the top of the ring.
             if (p > 0.001)
@@ -618,7 +618,7 @@ public sealed class StatusForm : Form
             // digits fits.
             using (var measureFont = Fonts.Get(big)) { float w = g.MeasureString("888", measureFont).Width; if (w > maxW) big *= (maxW / w); }
             using var bigFont = Fonts.Get(big);
-            using var numBrush = new SolidBrush(Color.FromArgb(242, 245, 250));
+            using var numBrush = new SolidBrush(TextC);
             var szN = g.MeasureString(CenterText, bigFont, PointF.Empty, StringFormat.GenericTypographic);
             using var unitFont = Fonts.Medium(size * 0.10f);
             var szU = hasUnit ? g.MeasureString(Unit, unitFont, PointF.Empty, StringFormat.GenericTypographic) : SizeF.Empty;
@@ -628,7 +628,7 @@ public sealed class StatusForm : Form
             g.DrawString(CenterText, bigFont, numBrush, (Width - szN.Width) / 2f, top, StringFormat.GenericTypographic);
             if (hasUnit)
             {
-                using var unitBrush = new SolidBrush(Color.FromArgb(126, 134, 150));
+                using var unitBrush = new SolidBrush(Muted);
                 g.DrawString(Unit, unitFont, unitBrush, (Width - szU.Width) / 2f, top + szN.Height + gap, StringFormat.GenericTypographic);
             }
         }
@@ -683,13 +683,13 @@ public sealed class StatusForm : Form
                     g.DrawPath(pen, path);
 
                 // Red->pink accent strip along the top (ends before the corner cut).
-                using (var acc = new LinearGradientBrush(new Rectangle(0, 0, Width, 3), Color.FromArgb(255, 30, 60), Color.FromArgb(255, 0, 102), LinearGradientMode.Horizontal))
+                using (var acc = new LinearGradientBrush(new Rectangle(0, 0, Width, 3), Accent, Color.FromArgb(255, 0, 102), LinearGradientMode.Horizontal))
                     g.FillRectangle(acc, new Rectangle(10, 0, Width - 10 - Cut, 2));
 
                 // This outline is repainted only when Highlight changes, because the panel is
                 // invalidated only then.
                 if (Highlight) // another gauge being dragged over this slot
-                    using (var pen = new Pen(Color.FromArgb(0, 229, 255), 2f)) g.DrawPath(pen, path);
+                    using (var pen = new Pen(Cyan, 2f)) g.DrawPath(pen, path);
             }
         }
     }
@@ -724,7 +724,7 @@ public sealed class StatusForm : Form
         protected override void OnPaint(PaintEventArgs e)
         {
             var g = e.Graphics; g.SmoothingMode = SmoothingMode.AntiAlias;
-            using var br = new LinearGradientBrush(ClientRectangle, Color.FromArgb(255, 30, 60), Color.FromArgb(255, 0, 102), LinearGradientMode.Vertical);
+            using var br = new LinearGradientBrush(ClientRectangle, Accent, Color.FromArgb(255, 0, 102), LinearGradientMode.Vertical);
             g.FillRectangle(br, ClientRectangle);
         }
     }
