@@ -31,8 +31,8 @@ internal static class GameLaunchers
                     if (r.TryGetProperty("bIsApplication", out var app) && app.ValueKind == JsonValueKind.False)
                         continue;
                     string? name = Str(r, "DisplayName");
-                    string? app2 = Str(r, "AppName");     // ID corto para el URL
-                    if (name is null || app2 is null) continue;
+                    string? appName = Str(r, "AppName");     // ID corto para el URL
+                    if (name is null || appName is null) continue;
                     string? loc = Str(r, "InstallLocation");
                     string? exe = Str(r, "LaunchExecutable");
                     // The icon needs both InstallLocation and LaunchExecutable, and is null
@@ -41,11 +41,11 @@ internal static class GameLaunchers
 
                     items.Add(new LaunchItem
                     {
-                        Id = "epic:" + app2,
+                        Id = "epic:" + appName,
                         Name = name,
                         Source = "Epic Games",
                         Kind = LaunchKind.Url,
-                        Target = "com.epicgames.launcher://apps/" + app2 + "?action=launch&silent=true",
+                        Target = "com.epicgames.launcher://apps/" + appName + "?action=launch&silent=true",
                         IconPath = icon,
                     });
                 }
@@ -158,15 +158,15 @@ internal static class GameLaunchers
                 var xbDir = System.IO.Path.Combine(d.RootDirectory.FullName, "XboxGames");
                 if (!System.IO.Directory.Exists(xbDir)) continue;
 
-                foreach (var tdir in System.IO.Directory.EnumerateDirectories(xbDir))
+                foreach (var titleDir in System.IO.Directory.EnumerateDirectories(xbDir))
                 {
                     try
                     {
-                        var content = System.IO.Path.Combine(tdir, "Content");
+                        var content = System.IO.Path.Combine(titleDir, "Content");
                         var helper = System.IO.Path.Combine(content, "gamelaunchhelper.exe");
                         if (!System.IO.File.Exists(helper)) continue;
 
-                        var titleName = new System.IO.DirectoryInfo(tdir).Name;
+                        var titleName = new System.IO.DirectoryInfo(titleDir).Name;
                         // Falls back to the helper itself when Content holds no other usable exe.
                         var icon = FindExe(content) ?? helper;
                         items.Add(new LaunchItem

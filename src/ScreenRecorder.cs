@@ -287,16 +287,16 @@ public sealed class ScreenRecorder : IDisposable
 
         // Multi-display: compose the bounding rect of the selected monitors,
         // grabbed from the desktop via region crop (at the monitors' own coordinates).
-        int sMinX = sel.Min(d => d.X), sMinY = sel.Min(d => d.Y);
+        int minX = sel.Min(d => d.X), minY = sel.Min(d => d.Y);
         int maxR = sel.Max(d => d.X + d.Width), maxB = sel.Max(d => d.Y + d.Height);
         // Bounding rectangle of all selected monitors, including any gap between them. For
         // example, monitors at (0,0,1920,1080) and (1920,0,2560,1440) give 4480×1440.
-        _region = (sMinX, sMinY, maxR - sMinX, maxB - sMinY);
+        _region = (minX, minY, maxR - minX, maxB - minY);
         _forceGdi = true; // multi-display uses gdigrab across the bounding rect
 
-        var screens2 = Screen.AllScreens;
+        var allScreens = Screen.AllScreens;
         foreach (var d in sel)
-            if (d.Index >= 0 && d.Index < screens2.Length) _planDevices.Add(screens2[d.Index].DeviceName);
+            if (d.Index >= 0 && d.Index < allScreens.Length) _planDevices.Add(allScreens[d.Index].DeviceName);
     }
 
     private Process StartFfmpeg(string outPath, bool audio, bool forceGdi)
