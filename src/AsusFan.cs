@@ -9,7 +9,7 @@ namespace CyneVex.Agent;
 /// </summary>
 internal static class AsusFan
 {
-    private static readonly (string Name, uint DeviceId)[] FanIds =
+    public static readonly (string Name, uint DeviceId)[] FanIds =
     {
         ("CPU Fan", 0x00110013),
         ("GPU Fan", 0x00110014),
@@ -59,7 +59,7 @@ internal static class AsusFan
                 }
         }
         catch { /* Fall through. */ }
-        return 0xFFFFFFFF;
+        return uint.MaxValue;
     }
 
     /// <summary>Reads RPM for one device. The device_status word holds the raw
@@ -79,8 +79,7 @@ internal static class AsusFan
             // Absent/not-supported device returns 0/~2^32, not an RPM.
             if (status == 0 || status >= 0xFFFFFFFE) return false;
 
-            var raw = (double)(status & 0xFFFF);   // low word = measured speed
-            var value = raw * 100.0;               // scale raw counts -> RPM
+            var value = (status & 0xFFFF) * 100.0;   // low word = measured speed, raw counts -> RPM
             // Clamp anything outside a plausible RPM range.
             rpm = value >= 0 && value < 30000 ? value : 0;
             return true;

@@ -54,8 +54,7 @@ public sealed class HardwareMonitor : IHostedService, IDisposable
         sb.AppendLine($"Elevated (admin): {IsElevated()}");
         sb.AppendLine();
         sb.AppendLine("ASUS WMI fans (DSTS):");
-        foreach (var (label, dev) in new[] {
-            ("CPU Fan", 0x00110013u), ("GPU Fan", 0x00110014u), ("Mid Fan", 0x00110031u) })
+        foreach (var (label, dev) in AsusFan.FanIds)
             sb.AppendLine($"  {label} [0x{dev:X8}]: status=0x{AsusFan.ReadStatus(dev):X8}");
         sb.AppendLine();
         try
@@ -357,7 +356,7 @@ public sealed class HardwareMonitor : IHostedService, IDisposable
             if (s.SensorType == SensorType.Factor &&
                 s.Name.Contains("FPS", StringComparison.OrdinalIgnoreCase) &&
                 s.Value is float v && v > 0 && !float.IsNaN(v))
-                return Math.Round((double)v, 0);
+                return Math.Round(v, 0);
         return 0;
     }
 
